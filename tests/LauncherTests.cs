@@ -81,8 +81,9 @@ public class LauncherTests : IDisposable {
     [Fact]
     public void SelfTestPasses() {
         string root = Path.Combine(dir, "self-test");
-        Assert.Equal(0, RunLauncher("--self-test", root));
-        Assert.True(File.Exists(Path.Combine(root, "passed.txt")));
+        int code = RunLauncher("--self-test", root);
+        Assert.True(File.Exists(Path.Combine(root, "passed.txt")), string.Concat(Directory.GetFiles(root, "failed.txt").Select(File.ReadAllText)));
+        Assert.Equal(0, code);
     }
 
     [Fact]
