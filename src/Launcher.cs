@@ -155,7 +155,7 @@ internal class Launcher : Form {
     /// Paths are made absolute before saving and passing them on, so later comparisons in Ready see
     /// the same form. Translated Scenario 1 prepares as scenario 1.
     /// </summary>
-    private void Prepare(object sender, EventArgs e){ if(!File.Exists(cue.Text)){MessageBox.Show(this,"Choose your supported CUE or CHD image first.");return;} try{work.Text=Path.GetFullPath(work.Text);cue.Text=Path.GetFullPath(cue.Text);SaveSettings();cancelled=false;lastError=null;string py=Path.Combine(root,"payload","python","python.exe"),script=Path.Combine(root,"payload","app","desktop","prepare.py");worker=new Process();worker.StartInfo=new ProcessStartInfo(py,"-X utf8 -B "+Quote(script)+" --cue "+Quote(cue.Text)+" --work "+Quote(work.Text)+" --scenario "+Scenarios[activeGame]){UseShellExecute=false,CreateNoWindow=true,RedirectStandardOutput=true,RedirectStandardError=true};worker.EnableRaisingEvents=true;
+    private void Prepare(object sender, EventArgs e){ if(!File.Exists(cue.Text)){MessageBox.Show(this,"Choose your supported CUE or CHD image first.");return;} try{work.Text=Path.GetFullPath(work.Text);cue.Text=Path.GetFullPath(cue.Text);SaveSettings();cancelled=false;lastError=null;string py=Path.Combine(root,"payload","python","python.exe"),script=Path.Combine(root,"payload","app","desktop","prepare.py");if(worker!=null)worker.Dispose();worker=new Process();worker.StartInfo=new ProcessStartInfo(py,"-X utf8 -B "+Quote(script)+" --cue "+Quote(cue.Text)+" --work "+Quote(work.Text)+" --scenario "+Scenarios[activeGame]){UseShellExecute=false,CreateNoWindow=true,RedirectStandardOutput=true,RedirectStandardError=true};worker.EnableRaisingEvents=true;
         // Only lines prefixed "SF3_STATUS " (11 characters) carry JSON status; malformed ones are
         // ignored. The bar switches to continuous only when total is above zero, and done is
         // clamped to total.
@@ -179,12 +179,12 @@ internal class Launcher : Form {
     /// Ready is rechecked because files may have changed since the buttons were enabled. The
     /// bundled interpreter path is written into the game folder before launch.
     /// </summary>
-    private void Play(object sender, EventArgs e){ try{if(!Ready()){RefreshReady();return;}SaveSettings();File.WriteAllText(Path.Combine(work.Text,"save-import-python.txt"),Path.Combine(root,"payload","python","python.exe"));ProcessStartInfo start=ScriptStart("run-native.ps1", false);
+    private void Play(object sender, EventArgs e){ StreamWriter launchLog=null; try{if(!Ready()){RefreshReady();return;}SaveSettings();File.WriteAllText(Path.Combine(work.Text,"save-import-python.txt"),Path.Combine(root,"payload","python","python.exe"));ProcessStartInfo start=ScriptStart("run-native.ps1", false);
         if (smokePlayRoot != null) start.Arguments = start.Arguments+" -Headless -VBlanks 1800";
         start.RedirectStandardOutput = true; start.RedirectStandardError = true;
         // The log is overwritten on each launch and flushed per line. The lock serializes output
         // and error callbacks that arrive on separate threads.
-        StreamWriter launchLog = new StreamWriter(Path.Combine(work.Text, "desktop-launch.log"), false, Encoding.UTF8) { AutoFlush = true };
+        launchLog = new StreamWriter(Path.Combine(work.Text, "desktop-launch.log"), false, Encoding.UTF8) { AutoFlush = true };
         launchLog.WriteLine(start.FileName + " " + start.Arguments);
         game = new Process(); game.StartInfo = start; game.EnableRaisingEvents = true;
         game.OutputDataReceived += delegate(object s, DataReceivedEventArgs output) { if (output.Data != null) lock (launchLog) launchLog.WriteLine(output.Data); };
@@ -194,7 +194,7 @@ internal class Launcher : Form {
         // exit code decides the pass or fail file.
         game.Exited += delegate { game.WaitForExit(); int code = game.ExitCode; launchLog.Dispose(); Ui(new Action(delegate { game.Dispose(); game = null; RefreshReady(); if (code != 0) state.Text = "Game stopped with an error. See desktop-launch.log in your data folder."; if (smokePlayRoot != null) { File.WriteAllText(Path.Combine(smokePlayRoot, code == 0 ? "play-passed.txt" : "play-failed.txt"), "Play launcher exit: " + code); Environment.ExitCode = code; Close(); } })); };
         game.Start(); game.BeginOutputReadLine(); game.BeginErrorReadLine();
-        RefreshReady();} catch(Exception ex){game=null; RefreshReady(); MessageBox.Show(this,ex.Message,"Could not launch game");}}
+        RefreshReady();} catch(Exception ex){if(launchLog!=null)launchLog.Dispose(); if(game!=null)game.Dispose(); game=null; RefreshReady(); MessageBox.Show(this,ex.Message,"Could not launch game");}}
     /// <summary>
     /// Scripts are taken from the game folder, not the application folder. PSModulePath is limited
     /// to the system module folder, so only modules found there load.
