@@ -159,12 +159,12 @@ internal class Launcher : Form {
         // Only lines prefixed "SF3_STATUS " (11 characters) carry JSON status; malformed ones are
         // ignored. The bar switches to continuous only when total is above zero, and done is
         // clamped to total.
-        worker.OutputDataReceived+=delegate(object s, DataReceivedEventArgs output){if(output.Data!=null&&output.Data.StartsWith("SF3_STATUS ")){try{Dictionary<string,object> data=json.Deserialize<Dictionary<string,object>>(output.Data.Substring(11));Ui(new Action(delegate{state.Text=(string)data["message"];if((string)data["phase"]=="error")lastError=state.Text;int total=Convert.ToInt32(data["total"]),done=Convert.ToInt32(data["done"]);if(total>0){progress.Style=ProgressBarStyle.Continuous;progress.Maximum=total;progress.Value=Math.Min(total,done);}}));}catch{}}};
+        worker.OutputDataReceived+=delegate(object s, DataReceivedEventArgs output){if(output.Data!=null&&output.Data.StartsWith("SF3_STATUS ")){try{Dictionary<string,object> data=json.Deserialize<Dictionary<string,object>>(output.Data.Substring(11));Ui(delegate{state.Text=(string)data["message"];if((string)data["phase"]=="error")lastError=state.Text;int total=Convert.ToInt32(data["total"]),done=Convert.ToInt32(data["done"]);if(total>0){progress.Style=ProgressBarStyle.Continuous;progress.Maximum=total;progress.Value=Math.Min(total,done);}});}catch{}}};
         // Any stderr line replaces the status text.
-        worker.ErrorDataReceived+=delegate(object s, DataReceivedEventArgs output){if(output.Data!=null) Ui(new Action(delegate{state.Text="Preparation stopped. See the setup log in your game-data folder.";}));};
+        worker.ErrorDataReceived+=delegate(object s, DataReceivedEventArgs output){if(output.Data!=null) Ui(delegate{state.Text="Preparation stopped. See the setup log in your game-data folder.";});};
         // WaitForExit without a timeout lets the redirected output finish before the result is
         // shown. The cancelled check comes first, so a killed run shows no error dialog.
-        worker.Exited+=delegate{worker.WaitForExit();int code=worker.ExitCode;Ui(new Action(delegate{SetBusy(false);if(cancelled)state.Text="Preparation cancelled. Your saves were kept; you can retry.";else if(code!=0){state.Text="Preparation did not finish. Your saves were kept.";MessageBox.Show(this, lastError??"Preparation did not finish. Check available disk space and the setup log under preparation in your game-data folder.", "Preparation stopped");}}));};
+        worker.Exited+=delegate{worker.WaitForExit();int code=worker.ExitCode;Ui(delegate{SetBusy(false);if(cancelled)state.Text="Preparation cancelled. Your saves were kept; you can retry.";else if(code!=0){state.Text="Preparation did not finish. Your saves were kept.";MessageBox.Show(this, lastError??"Preparation did not finish. Check available disk space and the setup log under preparation in your game-data folder.", "Preparation stopped");}});};
         // SetBusy runs before Start so the Exited handler's SetBusy(false) always comes later. A
         // failed Start restores the controls.
         SetBusy(true);state.Text="Starting preparation...";worker.Start();worker.BeginOutputReadLine();worker.BeginErrorReadLine();}catch(Exception ex){SetBusy(false);MessageBox.Show(this,ex.Message,"Could not start preparation");}
@@ -192,7 +192,7 @@ internal class Launcher : Form {
         // Waiting first ensures no callback writes after the log is disposed. game is cleared on
         // the UI thread, before RefreshReady re-enables the controls. In ready self-test mode, the
         // exit code decides the pass or fail file.
-        game.Exited += delegate { game.WaitForExit(); int code = game.ExitCode; launchLog.Dispose(); Ui(new Action(delegate { game.Dispose(); game = null; RefreshReady(); if (code != 0) state.Text = "Game stopped with an error. See desktop-launch.log in your data folder."; if (smokePlayRoot != null) { File.WriteAllText(Path.Combine(smokePlayRoot, code == 0 ? "play-passed.txt" : "play-failed.txt"), "Play launcher exit: " + code); Environment.ExitCode = code; Close(); } })); };
+        game.Exited += delegate { game.WaitForExit(); int code = game.ExitCode; launchLog.Dispose(); Ui(delegate { game.Dispose(); game = null; RefreshReady(); if (code != 0) state.Text = "Game stopped with an error. See desktop-launch.log in your data folder."; if (smokePlayRoot != null) { File.WriteAllText(Path.Combine(smokePlayRoot, code == 0 ? "play-passed.txt" : "play-failed.txt"), "Play launcher exit: " + code); Environment.ExitCode = code; Close(); } }); };
         game.Start(); game.BeginOutputReadLine(); game.BeginErrorReadLine();
         RefreshReady();} catch(Exception ex){if(launchLog!=null)launchLog.Dispose(); if(game!=null)game.Dispose(); game=null; RefreshReady(); MessageBox.Show(this,ex.Message,"Could not launch game");}}
     /// <summary>
