@@ -180,7 +180,7 @@ internal class Launcher : Form {
     /// bundled interpreter path is written into the game folder before launch.
     /// </summary>
     private void Play(object sender, EventArgs e){ StreamWriter launchLog=null; try{if(!Ready()){RefreshReady();return;}SaveSettings();File.WriteAllText(Path.Combine(work.Text,"save-import-python.txt"),Path.Combine(root,"payload","python","python.exe"));ProcessStartInfo start=ScriptStart("run-native.ps1", false);
-        if (smokePlayRoot != null) start.Arguments = start.Arguments+" -Headless -VBlanks 1800";
+        if (smokePlayRoot != null) start.Arguments += " -Headless -VBlanks 1800";
         start.RedirectStandardOutput = true; start.RedirectStandardError = true;
         // The log is overwritten on each launch and flushed per line. The lock serializes output
         // and error callbacks that arrive on separate threads.
