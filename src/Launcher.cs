@@ -145,7 +145,7 @@ internal class Launcher : Form {
     /// Skipped while busy so SetBusy's control state holds. Original graphics also needs
     /// ai-packs.json.
     /// </summary>
-    private void RefreshReady(){if(busy)return;bool value=Ready();bool running=game!=null;play.Enabled=value&&!running;controller.Enabled=value&&!running;import.Enabled=value&&!running;graphics.Enabled=value&&!running;originalGraphics.Enabled=value&&!running&&File.Exists(Path.Combine(work.Text,"ai-packs.json"));gameChoice.Enabled=!running;prepare.Enabled=packageId!=null&&!running;selectDisc.Enabled=selectWork.Enabled=cue.Enabled=work.Enabled=!running;cancel.Enabled=false;state.Text=packageId==null?"Extract the complete application ZIP before running it.":running?"Game running. Close the game to change setup or import saves.":(value?"Ready to play.":"Select your CUE or CHD image and click Prepare game.");}
+    private void RefreshReady(){if(busy)return;bool ready=Ready();bool running=game!=null;play.Enabled=ready&&!running;controller.Enabled=ready&&!running;import.Enabled=ready&&!running;graphics.Enabled=ready&&!running;originalGraphics.Enabled=ready&&!running&&File.Exists(Path.Combine(work.Text,"ai-packs.json"));gameChoice.Enabled=!running;prepare.Enabled=packageId!=null&&!running;selectDisc.Enabled=selectWork.Enabled=cue.Enabled=work.Enabled=!running;cancel.Enabled=false;state.Text=packageId==null?"Extract the complete application ZIP before running it.":running?"Game running. Close the game to change setup or import saves.":(ready?"Ready to play.":"Select your CUE or CHD image and click Prepare game.");}
     /// <summary>
     /// RefreshReady runs only after busy is cleared, since it returns early while busy.
     /// </summary>
@@ -224,13 +224,13 @@ internal class Launcher : Form {
             try { Dictionary<string,object> ready=form.Read(Path.Combine(testRoot,"desktop-ready.json"));
                 // busy keeps the change handler from swapping paths while the prepared game is
                 // selected.
-                if(ready.ContainsKey("profile_id")){int scenario=form.ProfileGame((string)ready["profile_id"]);if(scenario>=0){form.busy=true;form.activeGame=scenario;form.SelectGame(scenario);form.busy=false;}}}catch{}
+                if(ready.ContainsKey("profile_id")){int key=form.ProfileGame((string)ready["profile_id"]);if(key>=0){form.busy=true;form.activeGame=key;form.SelectGame(key);form.busy=false;}}}catch{}
             form.work.Text = testRoot; form.smokePlayRoot = testRoot;
             form.Shown += delegate {
                 int selected=form.activeGame;
                 // Each of the four keys is tried, and only the selected one may accept the
                 // prepared folder.
-                for(int scenario=0;scenario<Scenarios.Length;scenario++){form.activeGame=scenario;if(form.Ready()!=(scenario==selected)){File.WriteAllText(Path.Combine(testRoot,"play-failed.txt"),"Prepared revision accepted by wrong game entry");Environment.ExitCode=1;form.Close();return;}}
+                for(int key=0;key<Scenarios.Length;key++){form.activeGame=key;if(form.Ready()!=(key==selected)){File.WriteAllText(Path.Combine(testRoot,"play-failed.txt"),"Prepared revision accepted by wrong game entry");Environment.ExitCode=1;form.Close();return;}}
                 form.activeGame=selected;
                 form.RefreshReady(); if(!form.Ready()||!form.play.Enabled||!form.controller.Enabled||!form.import.Enabled||!form.graphics.Enabled||form.originalGraphics.Enabled!=File.Exists(Path.Combine(testRoot,"ai-packs.json"))) { File.WriteAllText(Path.Combine(testRoot,"play-failed.txt"),"Prepared controls are not ready"); Environment.ExitCode=1; form.Close(); return; }
                 if(form.gameChoice.SelectedIndex!=Array.IndexOf(DisplayGames,form.activeGame)||!form.gameChoice.Text.Contains("Scenario "+Scenarios[form.activeGame])){File.WriteAllText(Path.Combine(testRoot,"play-failed.txt"),"Prepared game selection is incorrect");Environment.ExitCode=1;form.Close();return;}
