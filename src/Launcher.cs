@@ -80,7 +80,6 @@ internal class Launcher : Form {
         root=AppDomain.CurrentDomain.BaseDirectory;
         cue=new TextBox(); work=new TextBox(); selectDisc=new Button(); selectWork=new Button(); prepare=new Button(); play=new Button(); cancel=new Button(); controller=new Button(); import=new Button(); openFolder=new Button(); graphics=new Button(); originalGraphics=new Button();
         state=new Label(); gameChoice=new ComboBox(); progress=new ProgressBar();
-        Dictionary<string,object> saved;
         this.Icon=Icon.ExtractAssociatedIcon(Application.ExecutablePath);Text="Shining Force III Native";ClientSize=new Size(850,455);MinimumSize=MaximumSize=Size;Font=new Font("Segoe UI",10);StartPosition=FormStartPosition.CenterScreen;FormBorderStyle=FormBorderStyle.FixedSingle;MaximizeBox=false;
         TextAt("Shining Force III Native",24,20,800,35).Font=new Font("Segoe UI",20,FontStyle.Bold);
         TextAt("Game",25,65,120,25);gameChoice.DropDownStyle=ComboBoxStyle.DropDownList;gameChoice.SetBounds(155,62,667,28);gameChoice.Items.AddRange(new object[]{"Scenario 1 — original USA","Scenario 1 — translated (experimental)","Scenario 2 — translated (experimental)","Scenario 3 — translated (experimental)"});gameChoice.SelectedIndex=0;Controls.Add(gameChoice);
@@ -110,12 +109,12 @@ internal class Launcher : Form {
         // This handler is attached only after this line, so restoring the selection does not
         // trigger a save or a path swap. Any read failure keeps the defaults, and "selected" is
         // clamped to 0..3.
-        try{saved=ReadSavedSettings();cue.Text=(string)saved["cue"];work.Text=(string)saved["work"];if(saved.ContainsKey("selected")){activeGame=Math.Max(0,Math.Min(Scenarios.Length-1,Convert.ToInt32(saved["selected"])));SelectGame(activeGame);}}catch{}
+        try{Dictionary<string,object> saved=ReadSavedSettings();cue.Text=(string)saved["cue"];work.Text=(string)saved["work"];if(saved.ContainsKey("selected")){activeGame=Math.Max(0,Math.Min(Scenarios.Length-1,Convert.ToInt32(saved["selected"])));SelectGame(activeGame);}}catch{}
         // The current paths are saved under the old key before the switch. busy suppresses the
         // TextChanged refreshes while the new key's paths load. With no stored entry, the disc is
         // empty and the folder is the base folder plus the suffix, e.g. ...\Game becomes
         // ...\Game-Scenario2-v24.
-        gameChoice.SelectedIndexChanged+=delegate{if(busy)return;SaveSettings();activeGame=DisplayGames[gameChoice.SelectedIndex];busy=true;cue.Text="";work.Text=defaultDataRoot+DataSuffixes[activeGame];try{Dictionary<string,object> all=ReadSavedSettings();Dictionary<string,object> games=(Dictionary<string,object>)all["games"];Dictionary<string,object> entry=(Dictionary<string,object>)games[activeGame.ToString()];cue.Text=(string)entry["cue"];work.Text=(string)entry["work"];}catch{}busy=false;SaveSettings();RefreshReady();};
+        gameChoice.SelectedIndexChanged+=delegate{if(busy)return;SaveSettings();activeGame=DisplayGames[gameChoice.SelectedIndex];busy=true;cue.Text="";work.Text=defaultDataRoot+DataSuffixes[activeGame];try{Dictionary<string,object> games=(Dictionary<string,object>)ReadSavedSettings()["games"];Dictionary<string,object> entry=(Dictionary<string,object>)games[activeGame.ToString()];cue.Text=(string)entry["cue"];work.Text=(string)entry["work"];}catch{}busy=false;SaveSettings();RefreshReady();};
         // Without package.json, packageId stays null and preparation stays disabled.
         try{packageId=(string)Read(Path.Combine(root,"payload","package.json"))["build_id"];}catch{state.Text="Extract the complete application ZIP before running it.";prepare.Enabled=false;}
         cue.TextChanged+=delegate{ if(!busy) RefreshReady(); }; work.TextChanged+=delegate{ if(!busy) RefreshReady(); }; Shown+=delegate{ RefreshReady(); };
