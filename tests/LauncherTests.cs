@@ -96,7 +96,9 @@ public class LauncherTests : IDisposable {
     [Fact]
     public void BrowseTakesTheChosenDisc() {
         string disc = Disc("scenario1-usa-v1_001", 1);
-        answer = dialog => { dialog.Controls.OfType<ComboBox>().Single(box => box.DropDownStyle == ComboBoxStyle.DropDown).Text = disc; dialog.AcceptButton.PerformClick(); };
+        // Mono's dialog opens in the folder it last showed (kept in ~/.mono/mwf_config) and refuses
+        // a file while that folder is gone, so it is first moved to the disc's folder.
+        answer = dialog => { foreach (string path in new[] { Path.GetDirectoryName(disc), disc }) { dialog.Controls.OfType<ComboBox>().Single(box => box.DropDownStyle == ComboBoxStyle.DropDown).Text = path; dialog.AcceptButton.PerformClick(); } };
         Click("selectDisc");
         Assert.Equal(disc, Get<TextBox>("cue").Text);
     }
